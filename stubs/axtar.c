@@ -1,16 +1,12 @@
 /* Stand-in for a Susie archive plug-in, built as axtar.spi: lists the regular files of an
  * uncompressed tar and extracts them into memory. */
-#include <stdio.h>
-#include <string.h>
 #include "susie.h"
 
-static const char *info[] = { "00AM", "tar archive plug-in (stand-in)", "*.tar", "tar archive" };
+static const char *const info[] = { "00AM", "tar archive plug-in (stand-in)", "*.tar", "tar archive" };
 
 int GetPluginInfo(int infono, char *buf, int buflen)
 {
-    if (infono < 0 || infono >= 4 || buflen <= 0) return 0;
-    snprintf(buf, buflen, "%s", info[infono]);
-    return strlen(buf);
+    return spi_plugin_info(info, infono, buf, buflen);
 }
 
 int IsSupported(const char *filename, const unsigned char *header)

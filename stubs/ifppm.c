@@ -1,17 +1,13 @@
 /* Stand-in for a Susie image plug-in, built as ifppm.spi: reads binary PPM ("P6") pictures
  * with 8-bit samples from memory into a 24-bit bottom-up DIB. */
 #include <ctype.h>
-#include <stdio.h>
-#include <string.h>
 #include "susie.h"
 
-static const char *info[] = { "00IN", "PPM image plug-in (stand-in)", "*.ppm", "PPM image" };
+static const char *const info[] = { "00IN", "PPM image plug-in (stand-in)", "*.ppm", "PPM image" };
 
 int GetPluginInfo(int infono, char *buf, int buflen)
 {
-    if (infono < 0 || infono >= 4 || buflen <= 0) return 0;
-    snprintf(buf, buflen, "%s", info[infono]);
-    return strlen(buf);
+    return spi_plugin_info(info, infono, buf, buflen);
 }
 
 int IsSupported(const char *filename, const unsigned char *header)

@@ -6,7 +6,9 @@
 #ifndef SUSIE_H
 #define SUSIE_H
 #include <stdint.h>
+#include <stdio.h>
 #include <stdlib.h>
+#include <string.h>
 
 #pragma pack(push, 1)
 typedef struct {                /* one archive entry, as SusieCenterControl.SusieFileInfo */
@@ -41,6 +43,14 @@ typedef int (*GetArchiveInfoFn)(const char *buf, long len, unsigned flag, void *
 typedef int (*GetFileFn)(const char *src, long len, void *dest, unsigned flag, void *progress, long data);
 /* buf holds len bytes of a picture (flag 1: in memory); *info gets a BITMAPINFO, *bits the pixels. */
 typedef int (*GetPictureFn)(const char *buf, long len, unsigned flag, void **info, void **bits, void *progress, long data);
+
+/* A plug-in's GetPluginInfo over its four strings: version, name, format and explanation. */
+static inline int spi_plugin_info(const char *const info[4], int infono, char *buf, int buflen)
+{
+    if (infono < 0 || infono >= 4 || buflen <= 0) return 0;
+    snprintf(buf, buflen, "%s", info[infono]);
+    return strlen(buf);
+}
 
 static inline void *spi_alloc(size_t size)
 {

@@ -66,9 +66,10 @@ public class SusieCenterControlTests : IDisposable
             put(148, Convert.ToString(header.Sum(b => b), 8).PadLeft(6, '0'));
             tar.Write(header, 0, 512);
             tar.Write(data, 0, data.Length);
-            tar.Write(new byte[(512 - data.Length % 512) % 512], 0, (512 - data.Length % 512) % 512);
+            tar.SetLength((tar.Length + 511) / 512 * 512);
+            tar.Position = tar.Length;
         }
-        tar.Write(new byte[1024], 0, 1024);
+        tar.SetLength(tar.Length + 1024);
         return tar.ToArray();
     }
 
