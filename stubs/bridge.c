@@ -2,7 +2,6 @@
  * Susie plug-ins (ELF shared objects here) with dlopen, keeps them by index in load order and
  * hands the calls of SusieCenterControl on to them. */
 #include <dlfcn.h>
-#include <string.h>
 #include "susie.h"
 
 typedef struct {
@@ -15,7 +14,6 @@ typedef struct {
     SusieFileInfo *entries;     /* the open archive's entries */
     void *fileData;             /* the last extracted entry */
     unsigned char *picture;     /* the last decoded picture, as a BMP file */
-    int pictureSize;
 } Plugin;
 
 static Plugin *plugins;
@@ -94,28 +92,26 @@ int SOLTATORCenterControl_SetPictureFile(int index, const unsigned char *data, u
 {
     Plugin *p = &plugins[index];
     void *info = NULL, *bits = NULL;
-    free(p->picture);
+    spi_free(p->picture);
     p->picture = NULL;
-    p->pictureSize = 0;
     if (p->getPicture && p->getPicture((const char *)data, dataSize, 1, &info, &bits, NULL, 0) == 0) {
         uint32_t offset = 14 + spi_size(info), size = offset + spi_size(bits);
         unsigned char header[14] = { 'B', 'M' };
         memcpy(header + 2, &size, 4);           /* BITMAPFILEHEADER, little-endian */
         memcpy(header + 10, &offset, 4);
-        p->picture = malloc(size);
+        p->picture = spi_alloc(size);
         memcpy(p->picture, header, 14);
         memcpy(p->picture + 14, info, spi_size(info));
         memcpy(p->picture + offset, bits, spi_size(bits));
-        p->pictureSize = size;
     }
     spi_free(info);
     spi_free(bits);
-    return p->pictureSize;
+    return spi_size(p->picture);
 }
 
 void SOLTATORCenterControl_GetPictureFile(int index, unsigned char *data)
 {
-    memcpy(data, plugins[index].picture, plugins[index].pictureSize);
+    memcpy(data, plugins[index].picture, spi_size(plugins[index].picture));
 }
 
 /* Unloads every plug-in, so that the next one loaded takes index 0 again. */
@@ -124,7 +120,7 @@ void SOLTATORCenterControl_FreeLibrary(void)
     for (int i = 0; i < pluginCount; i++) {
         spi_free(plugins[i].entries);
         spi_free(plugins[i].fileData);
-        free(plugins[i].picture);
+        spi_free(plugins[i].picture);
         dlclose(plugins[i].handle);
     }
     free(plugins);
