@@ -304,8 +304,8 @@ namespace SOLTATOR.SusieControl
                 ms = new System.IO.MemoryStream(imageData, 0, 2000);
             else
             {
-                ms = new System.IO.MemoryStream(2000);
-                ms.Read(imageData, 0, imageData.Length);
+                ms = new System.IO.MemoryStream(new Byte[2000]);
+                ms.Write(imageData, 0, imageData.Length);
             }
             //各プラグインのIsSupported
 
@@ -320,7 +320,7 @@ namespace SOLTATOR.SusieControl
                     {
                         // The returned value is the plugin index that the native calls use. The
                         // first matching plugin in load order wins, and -1 means none matched.
-                        returnNum = SOLTATORCenterControl_IsSupported(i, filePath, imageData);
+                        returnNum = SOLTATORCenterControl_IsSupported(i, filePath, ms.ToArray());
                         if(returnNum != 0)
                         {
                             return i;
@@ -349,7 +349,7 @@ namespace SOLTATOR.SusieControl
             try
             {
                 // A file that cannot be opened gives -1, the same result as an unsupported file.
-                stream = fileInfo.Open(FileMode.Open);
+                stream = fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             }
             catch
             {

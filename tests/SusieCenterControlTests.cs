@@ -176,6 +176,10 @@ public class SusieCenterControlTests : IDisposable
 
         Assert.Equal(IndexOf(control, "00AM"), control.ArchiveIsSupported(Write("a.tar", Tar(("a.txt", new byte[] { 1 })))));
         Assert.Equal(-1, control.ArchiveIsSupported(Path.Combine(folder, "missing.tar")));
+        // An archive that another program holds open for writing is still read.
+        string held = Write("b.tar", Tar(("b.txt", new byte[] { 2 })));
+        using (new FileStream(held, FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
+            Assert.Equal(IndexOf(control, "00AM"), control.ArchiveIsSupported(held));
     }
 
     [Fact]
