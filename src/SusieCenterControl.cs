@@ -80,11 +80,11 @@ namespace SOLTATOR.SusieControl
             SOLTATORCenterControl_GetPluginInfo(susieControlNumber,0, bufString, PLUGIN_INFO_BUFSIZE );
             // The same buffer is reused for every info call, so each value is copied out with
             // ToString before the next call overwrites it.
-            susieControl.versionString = (string)bufString.ToString();
+            susieControl.versionString = bufString.ToString();
 
             //プラグイン名を取得
             SOLTATORCenterControl_GetPluginInfo(susieControlNumber,1, bufString, PLUGIN_INFO_BUFSIZE );
-            susieControl.pluginName = (string)bufString.ToString();
+            susieControl.pluginName = bufString.ToString();
 
             //拡張子情報とその説明を取得
             int i = 0;
@@ -96,15 +96,13 @@ namespace SOLTATOR.SusieControl
                 // with no formats leaves both lists empty.
                 int ret = SOLTATORCenterControl_GetPluginInfo(susieControlNumber,i*2 + 2, bufString, PLUGIN_INFO_BUFSIZE );
                 if(ret == 0)	break;
-                String adExtensions = bufString.ToString();
-                susieControl.extensions.Add(adExtensions);
+                susieControl.extensions.Add(bufString.ToString());
 
                 // The explanation's return value is not checked, so extensions and
                 // extensionExplanations always stay the same length and are read by the same index
                 // in the dialog filters.
                 SOLTATORCenterControl_GetPluginInfo(susieControlNumber,i*2 + 3, bufString, PLUGIN_INFO_BUFSIZE );
-                string exp = (string)bufString.ToString();
-                susieControl.extensionExplanations.Add(exp);
+                susieControl.extensionExplanations.Add(bufString.ToString());
                 i++;
             }
 
@@ -175,7 +173,6 @@ namespace SOLTATOR.SusieControl
 
             DirectoryInfo dir = new DirectoryInfo(folder);
             // ../以下の全ファイル/フォルダを取得できる
-            int fileNumber = dir.GetFiles().Length;
             foreach(FileInfo fileInfo in dir.GetFiles())
             {
                 // Plugins are found by the ".spi" extension in any letter case. They load in the
@@ -197,7 +194,6 @@ namespace SOLTATOR.SusieControl
         {
             DirectoryInfo dir = new DirectoryInfo(folder);
             // ../以下の全ファイル/フォルダを取得できる
-            int fileNumber = dir.GetFiles().Length;
             foreach(FileInfo fileInfo in dir.GetFiles())
             {
                 if(fileInfo.Extension.ToLower() == ".spi")
