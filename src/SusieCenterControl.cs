@@ -295,8 +295,7 @@ namespace SOLTATOR.SusieControl
 
             //ヘッダの2000バイトをバイト配列に書き込み（一致判定に2000バイト必要）
             System.IO.MemoryStream ms;
-            if 
-                (imageData.Length > 2000)
+            if (imageData.Length > 2000)
                 ms = new System.IO.MemoryStream(imageData, 0, 2000);
             else
             {
@@ -352,8 +351,7 @@ namespace SOLTATOR.SusieControl
                 return -1;
             }
             //ファイルからデータを読み込み
-            if 
-                (stream.Length < 2000)
+            if (stream.Length < 2000)
                 stream.Read(data, 0, (int)stream.Length);
             else
                 stream.Read(data, 0, 2000);
