@@ -23,7 +23,7 @@ namespace SOLTATOR.SusieControl
 
         public int	susieControlNumber=0;	//プラグイン数
 
-		//示唆メソッド
+		//ブリッジDLLの関数
 		[DllImport("SOLTATORSusie.dll")]
 		public static extern int SOLTATORCenterControl_SetDLL( string filePath );
 		[DllImport("SOLTATORSusie.dll")]
