@@ -136,7 +136,7 @@ namespace SOLTATOR.SusieControl
 
         public ArrayList GetExtensionFromExtensionString(String extensionString)
         {
-            ArrayList aL = new ArrayList();
+            ArrayList extensions = new ArrayList();
 
             int i=0;
             while(true)
@@ -151,16 +151,16 @@ namespace SOLTATOR.SusieControl
                 {
                     ex = extensionString.Substring(i,extensionString.Length-i);
                     ex = Path.GetExtension(ex.ToLower());
-                    aL.Add(ex);
+                    extensions.Add(ex);
                     break;
                 }
                 ex = extensionString.Substring(i,num-i);
                 ex = Path.GetExtension(ex.ToLower());
-                aL.Add(ex);
+                extensions.Add(ex);
                 i = num+1;
             }
 
-            return aL;
+            return extensions;
         }
 
         /// <summary>
